@@ -11,7 +11,7 @@ namespace GADgetClientDLL
     {
 
         private static string TAG = "GADgetClient: ";
-        private static string m_base_address = "http://adserver.example/";
+        public static string m_base_address = "http://adserver.example/";
 
         public enum AD_TYPE
         {

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace GADgetClientDLL
 {
-    // Decides whether a target is viewed: enough of its on-screen rectangle lies in the main camera's view
+    // A target is viewed when enough of its on-screen rectangle lies in the main camera's view
     public class Viewavaility
     {
         private int m_level = 0;
@@ -23,7 +23,6 @@ namespace GADgetClientDLL
             }
             Vector3 min = Camera.main.WorldToViewportPoint(renderer.bounds.min);
             Vector3 max = Camera.main.WorldToViewportPoint(renderer.bounds.max);
-            // Not wholly in front of the camera
             if (min.z <= 0 || max.z <= 0)
             {
                 return false;
@@ -33,7 +32,7 @@ namespace GADgetClientDLL
             return inView / area * 100 >= m_level;
         }
 
-        // The length of the span from a to b that lies within the viewport, 0 to 1
+        // The length of the span from a to b within the viewport
         private static float InView(float a, float b)
         {
             return Math.Max(0, Math.Min(1, Math.Max(a, b)) - Math.Max(0, Math.Min(a, b)));

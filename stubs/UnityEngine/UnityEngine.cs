@@ -1,5 +1,4 @@
-// A plain stand-in for the Unity engine, a host program that can't run here and is not rebuilt: only the members
-// that GADgetClientDLL calls, and what the host's part needs to play it (a player loop, not engine API).
+// A plain stand-in for the Unity engine, which can't run here: the members GADgetClientDLL calls, and a player loop for the host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +20,7 @@ namespace UnityEngine
         {
             T component = new T();
             m_components.Add(component);
-            PlayerLoop.Add(component as MonoBehaviour);
+            if (component is MonoBehaviour behaviour) PlayerLoop.s_behaviours.Add(behaviour);
             return component;
         }
 
@@ -39,7 +38,7 @@ namespace UnityEngine
         private readonly List<IEnumerator> m_routines = new List<IEnumerator>();
         internal bool m_started = false;
 
-        // Runs the routine at once up to its first yield; a stopped enumerator goes on where it stood
+        // Runs at once up to the first yield; a stopped enumerator goes on where it stood
         public void StartCoroutine(IEnumerator routine)
         {
             m_routines.Add(routine);
@@ -59,12 +58,10 @@ namespace UnityEngine
         }
     }
 
-    // The host's player loop, not engine API: calls each new behaviour's Start once, then steps its coroutines a frame at a time
+    // Not engine API: calls each new behaviour's Start once, then steps its coroutines a frame at a time
     public static class PlayerLoop
     {
-        private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
-
-        internal static void Add(MonoBehaviour behaviour) { if (behaviour != null) s_behaviours.Add(behaviour); }
+        internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
 
         public static void Remove(MonoBehaviour behaviour) => s_behaviours.Remove(behaviour);
 
@@ -105,8 +102,9 @@ namespace UnityEngine
         private readonly UnityWebRequest m_request = new UnityWebRequest();
         public WWW(string url) { m_request.SendWebRequest(url); }
         internal override bool KeepWaiting => !m_request.isDone;
-        public string text => m_request.error == null ? System.Text.Encoding.UTF8.GetString(m_request.data) : "";
-        public Texture2D texture => m_request.error == null ? new Texture2D(m_request.data) : null;
+        private bool Succeeded => m_request.isDone && m_request.error == null;
+        public string text => Succeeded ? System.Text.Encoding.UTF8.GetString(m_request.data) : "";
+        public Texture2D texture => Succeeded ? new Texture2D(m_request.data) : null;
     }
 
     public class Texture
