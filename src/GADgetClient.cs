@@ -69,6 +69,7 @@ namespace GADgetClientDLL
             }
             m_viewAvility.GetparamLevel(m_imp_threshold);
             int targetCount = 0;
+            m_viewAvilityFlag = false;
             if (m_TargetMaterial != null)
             {
                 foreach (GameObject material in m_TargetMaterial)
@@ -96,7 +97,8 @@ namespace GADgetClientDLL
         {
             WWW www = new WWW(url);
             yield return www;
-            if (m_TargetMaterial != null && www.texture != null)
+            Texture2D texture = www.texture;
+            if (m_TargetMaterial != null && texture != null)
             {
                 foreach (GameObject material in m_TargetMaterial)
                 {
@@ -104,11 +106,14 @@ namespace GADgetClientDLL
                     {
                         continue;
                     }
-                    if (((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture != www.texture)
+                    if (((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture != texture)
                     {
-                        ((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture = www.texture;
+                        ((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture = texture;
                     }
                 }
+
+                // view availability 
+                ChkViewAvaility();
             }
         }
 
@@ -186,7 +191,7 @@ namespace GADgetClientDLL
                 if (ChkNetwork())
                 {
                     Debug.Log(TAG + "connect server");
-                    WWW www = new WWW(m_requestUrl);
+                    WWW www = new WWW(m_requestUrl + m_adid);
                     yield return www;
 
                     // Check if the request was fulfilled, then wait for 'refresh' seconds and refresh (request again) its content
@@ -198,9 +203,6 @@ namespace GADgetClientDLL
 
                             GetFromJson(www.text);
                             GetAD(m_onnuri.ad_url);
-
-                            // view availability 
-                            ChkViewAvaility();
                         }
                         catch (Exception e)
                         {
@@ -233,7 +235,7 @@ namespace GADgetClientDLL
 
             while (mc.Success)
             {
-                String result = mc.Value + Environment.NewLine;
+                String result = mc.Value;
                 result=result.Replace(patt, "").Replace(" ", "").Replace("\"", "");
                 ret += result;
                 mc = mc.NextMatch();
@@ -282,7 +284,7 @@ namespace GADgetClientDLL
         private void InitUrl()
         {
             GetAdvertisingIDAync();
-            m_requestUrl = m_base_address + "adreqv2/?app=" + m_app + "&inv_desc=" + m_invDesc + "&key=" + m_devKey + "&adid=" + m_adid + "&type=" + AD_TYPES[(int)m_adType] + "&size=" + AD_SIZES[(int)m_adSize];
+            m_requestUrl = m_base_address + "adreqv2/?app=" + m_app + "&inv_desc=" + m_invDesc + "&key=" + m_devKey + "&type=" + AD_TYPES[(int)m_adType] + "&size=" + AD_SIZES[(int)m_adSize] + "&adid=";
             refreshLoop_coroutine = RefreshLoop();
         }
 

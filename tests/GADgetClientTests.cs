@@ -77,7 +77,6 @@ public sealed class GADgetClientTests : IDisposable
         Assert.All(new[] { targets[0], targets[2] }, t => Assert.Equal((512, 150), (Shown(t).width, Shown(t).height)));
         var query = m_server.AdRequests.Single();
         Assert.Equal("app inv key banner 512x150", string.Join(" ", query["app"], query["inv_desc"], query["key"], query["type"], query["size"]));
-        Assert.NotEmpty(query["adid"]);
     }
 
     [Fact]
@@ -85,8 +84,12 @@ public sealed class GADgetClientTests : IDisposable
     {
         m_server.Refresh = 0;
         Play(Target(10));
+        Assert.True(PlayerLoop.RunUntil(() => m_server.Impressions.Count == 2, 3));
 
-        Assert.True(PlayerLoop.RunUntil(() => m_server.AdRequests.Count == 2, 3));
+        Camera.main = null;
+        Assert.True(PlayerLoop.RunUntil(() => m_server.AdRequests.Count == 4, 7));
+        Assert.NotEmpty(m_server.AdRequests.Last()["adid"]);
+        Assert.Equal(2, m_server.Impressions.Count);
     }
 
     [Theory]

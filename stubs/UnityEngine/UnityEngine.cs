@@ -182,7 +182,7 @@ namespace UnityEngine
         public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string error);
         public static NetworkReachability internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 
-        public static void RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback callback) => callback(s_advertisingId, true, "");
+        public static void RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback callback) => ThreadPool.QueueUserWorkItem(_ => callback(s_advertisingId, true, ""));
     }
 }
 
