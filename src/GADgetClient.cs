@@ -106,9 +106,9 @@ namespace GADgetClientDLL
                     {
                         continue;
                     }
-                    if (((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture != texture)
+                    if (material.GetComponent<MeshRenderer>().material.mainTexture != texture)
                     {
-                        ((GameObject)material).GetComponent<MeshRenderer>().material.mainTexture = texture;
+                        material.GetComponent<MeshRenderer>().material.mainTexture = texture;
                     }
                 }
 
@@ -128,9 +128,9 @@ namespace GADgetClientDLL
                     {
                         continue;
                     }
-                    if (((GameObject)material).GetComponent<MeshRenderer>().material != m_default_materials[(int)m_adSize])
+                    if (material.GetComponent<MeshRenderer>().material != m_default_materials[(int)m_adSize])
                     {
-                        ((GameObject)material).GetComponent<MeshRenderer>().material = m_default_materials[(int)m_adSize];
+                        material.GetComponent<MeshRenderer>().material = m_default_materials[(int)m_adSize];
                     }
                 }
             }
