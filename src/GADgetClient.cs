@@ -72,13 +72,13 @@ namespace GADgetClientDLL
             m_viewAvilityFlag = false;
             if (m_TargetMaterial != null)
             {
-                foreach (GameObject material in m_TargetMaterial)
+                foreach (GameObject target in m_TargetMaterial)
                 {
-                    if (material == null)
+                    if (target == null)
                     {
                         continue;
                     }
-                    if (m_viewAvility.ISViewCheck(material))
+                    if (m_viewAvility.ISViewCheck(target))
                     {
                         targetCount++;
                         if(targetCount >0 )m_viewAvilityFlag = true;
@@ -100,15 +100,15 @@ namespace GADgetClientDLL
             Texture2D texture = www.texture;
             if (m_TargetMaterial != null && texture != null)
             {
-                foreach (GameObject material in m_TargetMaterial)
+                foreach (GameObject target in m_TargetMaterial)
                 {
-                    if (material == null)
+                    if (target == null)
                     {
                         continue;
                     }
-                    if (material.GetComponent<MeshRenderer>().material.mainTexture != texture)
+                    if (target.GetComponent<MeshRenderer>().material.mainTexture != texture)
                     {
-                        material.GetComponent<MeshRenderer>().material.mainTexture = texture;
+                        target.GetComponent<MeshRenderer>().material.mainTexture = texture;
                     }
                 }
 
@@ -122,15 +122,15 @@ namespace GADgetClientDLL
         {
             if (m_TargetMaterial != null && m_default_materials != null)
             {
-                foreach (GameObject material in m_TargetMaterial)
+                foreach (GameObject target in m_TargetMaterial)
                 {
-                    if (material == null)
+                    if (target == null)
                     {
                         continue;
                     }
-                    if (material.GetComponent<MeshRenderer>().material != m_default_materials[(int)m_adSize])
+                    if (target.GetComponent<MeshRenderer>().material != m_default_materials[(int)m_adSize])
                     {
-                        material.GetComponent<MeshRenderer>().material = m_default_materials[(int)m_adSize];
+                        target.GetComponent<MeshRenderer>().material = m_default_materials[(int)m_adSize];
                     }
                 }
             }
