@@ -220,7 +220,7 @@ namespace GADgetClientDLL
             }
         }
 
-        string KeyFromValue(string input,string key)
+        string ValueFromKey(string input,string key)
         {
             input = input.Replace(" ", "");
             var patt = "\"" + key + "\":";
@@ -246,15 +246,15 @@ namespace GADgetClientDLL
         // Parse the JSON data received from the response
         private void GetFromJson(string json)
         {
-            m_onnuri.imp_url = KeyFromValue(json, "imp_url");
-            m_onnuri.ad_url = KeyFromValue(json, "ad_url");
-            m_onnuri.imp_url_gadget = KeyFromValue(json, "imp_url_gadget");
-            m_onnuri.refresh = KeyFromValue(json, "refresh");
+            m_onnuri.imp_url = ValueFromKey(json, "imp_url");
+            m_onnuri.ad_url = ValueFromKey(json, "ad_url");
+            m_onnuri.imp_url_gadget = ValueFromKey(json, "imp_url_gadget");
+            m_onnuri.refresh = ValueFromKey(json, "refresh");
 
             var delay = Convert.ToSingle(m_onnuri.refresh);
             m_refresh_delay = UnityEngine.Random.Range(delay, delay + m_refresh_delay_range);
 
-            var threshold = KeyFromValue(json, "imp_threshold");
+            var threshold = ValueFromKey(json, "imp_threshold");
             m_imp_threshold = Convert.ToInt32(threshold);
         }
 
